@@ -15,7 +15,7 @@ using UnityEngine;
 namespace PelriZo
 {
     // =================================================================================
-    // 1. BEPINEX PLUGIN LOADER CLASS
+    // BEPINEX PLUGIN LOADER CLASS
     // =================================================================================
     [BepInPlugin("com.melteno.qolfixes", "MelteNo QoL Fixes", "1.0.0")]
     public class MelteNoFixesPlugin : BaseUnityPlugin
@@ -44,7 +44,7 @@ namespace PelriZo
     }
 
     // =================================================================================
-    // 2. OBJECT DESTROY CRASH PATCH
+    // OBJECT DESTROY CRASH PATCH
     // Fix: Destroy any orphan ZDO with a missing prefab hash BEFORE the game tries to load it.
     // =================================================================================
     [HarmonyPatch(typeof(ZNetScene), "CreateObject", new Type[] { typeof(ZDO) })]
@@ -86,7 +86,7 @@ namespace PelriZo
     }
 
     // =================================================================================
-    // 3. INVENTORY CORRUPTIONS FIXES
+    // INVENTORY CORRUPTIONS FIXES
     // Fix: After Inventory is loaded and before items are checked/counted, remove any items
     // that are null, missing shared data or have no item name.
     // =================================================================================
@@ -154,7 +154,7 @@ namespace PelriZo
     }
 
     // =================================================================================
-    // 4. PIECETABLE AVAILABLE CORRUPT PIECES
+    // PIECETABLE AVAILABLE CORRUPT PIECES
     // Fix: Before PieceTable updates available pieces, remove any null entries or
     // entries without a Piece component.
     // =================================================================================
@@ -182,7 +182,7 @@ namespace PelriZo
     }
 
     // =================================================================================
-    // 5. OBJECTDB RECIPE CORRUPTIONS FIXES
+    // OBJECTDB RECIPE CORRUPTIONS FIXES
     // Fix: Check recipes after ObjectDB.Awake and ObjectDB.CopyOtherDB, and remove recipes
     // with null items or items missing shared data.
     // =================================================================================

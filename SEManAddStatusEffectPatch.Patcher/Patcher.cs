@@ -158,11 +158,11 @@ namespace SEManAddStatusEffectPatch.Patcher
             var playerProfileType = assembly.MainModule.GetType("PlayerProfile");
             if (playerProfileType != null)
             {
-                // 1. Find PlayerStats class type and its m_knownCommands field
+                // Find PlayerStats class type and its m_knownCommands field
                 TypeDefinition playerStatsType = null;
                 FieldDefinition statsKnownCommandsField = null;
                 // Only the first nested type named PlayerStats is used. Its m_knownCommands field,
-                // if present, supplies the type for the field injected in step 3.
+                // if present, supplies the type for the m_knownCommands field injected below.
                 foreach (var nestedType in playerProfileType.NestedTypes)
                 {
                     if (nestedType.Name == "PlayerStats")
@@ -179,7 +179,7 @@ namespace SEManAddStatusEffectPatch.Patcher
                     }
                 }
 
-                // 2. Inject m_playerStats field
+                // Inject m_playerStats field
                 FieldDefinition playerStatsField = null;
                 MethodDefinition playerStatsCtor = null;
                 if (playerStatsType != null)
@@ -222,7 +222,7 @@ namespace SEManAddStatusEffectPatch.Patcher
                     }
                 }
 
-                // 3. Inject m_knownCommands field with the type used by PlayerStats
+                // Inject m_knownCommands field with the type used by PlayerStats
                 FieldDefinition knownCommandsField = null;
                 MethodReference listCtor = null;
                 // Without a m_knownCommands field on PlayerStats, this step adds nothing, because
@@ -263,7 +263,7 @@ namespace SEManAddStatusEffectPatch.Patcher
                     }
                 }
 
-                // 4. Inject initialization of fields inside instance constructors
+                // Inject initialization of fields inside instance constructors
                 foreach (var ctor in playerProfileType.Methods)
                 {
                     // Every instance constructor with a body is patched, including ones that chain
@@ -420,11 +420,11 @@ namespace SEManAddStatusEffectPatch.Patcher
             var pieceTableType = assembly.MainModule.GetType("PieceTable");
             if (pieceTableType != null)
             {
-                // 1. Resolve Piece type
+                // Resolve Piece type
                 var pieceType = assembly.MainModule.GetType("Piece");
                 if (pieceType != null)
                 {
-                    // 2. Import List<> type and construct List<List<Piece>> generic type
+                    // Import List<> type and construct List<List<Piece>> generic type
                     var listGenericRef = assembly.MainModule.ImportReference(typeof(System.Collections.Generic.List<>));
                     var listOfPieceType = new GenericInstanceType(listGenericRef)
                     {
@@ -435,7 +435,7 @@ namespace SEManAddStatusEffectPatch.Patcher
                         GenericArguments = { listOfPieceType }
                     };
 
-                    // 3. Check if m_availablePieces already exists
+                    // Check if m_availablePieces already exists
                     bool hasAvailablePieces = false;
                     foreach (var field in pieceTableType.Fields)
                     {
@@ -450,7 +450,7 @@ namespace SEManAddStatusEffectPatch.Patcher
 
                     if (!hasAvailablePieces)
                     {
-                        // 4. Inject m_availablePieces field definition
+                        // Inject m_availablePieces field definition
                         var availablePiecesField = new FieldDefinition(
                             "m_availablePieces",
                             FieldAttributes.Public,
@@ -459,7 +459,7 @@ namespace SEManAddStatusEffectPatch.Patcher
                         pieceTableType.Fields.Add(availablePiecesField);
                         System.Console.WriteLine("[SEManPatch] Successfully injected compatibility m_availablePieces field into PieceTable!");
 
-                        // 5. Locate the original m_availablePiecesByCategory field definition
+                        // Locate the original m_availablePiecesByCategory field definition
                         FieldDefinition byCategoryField = null;
                         // The by-category field is looked up only after the new field is added. If
                         // it is missing, m_availablePieces stays in the type but is never assigned
@@ -475,7 +475,7 @@ namespace SEManAddStatusEffectPatch.Patcher
 
                         if (byCategoryField != null)
                         {
-                            // 6. Inject initialization of m_availablePieces in all constructors
+                            // Inject initialization of m_availablePieces in all constructors
                             foreach (var ctor in pieceTableType.Methods)
                             {
                                 if (ctor.IsConstructor && !ctor.IsStatic && ctor.HasBody)
