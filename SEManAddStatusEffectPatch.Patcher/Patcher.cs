@@ -119,11 +119,10 @@ namespace SEManAddStatusEffectPatch.Patcher
                 // assigns it.
                 if (!hasNetworkVersion)
                 {
-                    var uintType = assembly.MainModule.TypeSystem.UInt32;
                     var netVersionField = new FieldDefinition(
                         "m_networkVersion",
                         FieldAttributes.Public | FieldAttributes.Static,
-                        uintType
+                        assembly.MainModule.TypeSystem.UInt32
                     );
                     versionType.Fields.Add(netVersionField);
                     System.Console.WriteLine("[SEManPatch] Successfully injected m_networkVersion field into Version class!");
@@ -425,7 +424,7 @@ namespace SEManAddStatusEffectPatch.Patcher
                 if (pieceType != null)
                 {
                     // Import List<> type and construct List<List<Piece>> generic type
-                    var listGenericRef = assembly.MainModule.ImportReference(typeof(System.Collections.Generic.List<>));
+                    var listGenericRef = assembly.MainModule.ImportReference(typeof(List<>));
                     var listOfPieceType = new GenericInstanceType(listGenericRef)
                     {
                         GenericArguments = { pieceType }
