@@ -266,13 +266,6 @@ public class ZRoutedRpc
 
 public class PlayerProfile
 {
-    public string m_filename;
-
-    public PlayerProfile(string filename)
-    {
-        m_filename = filename;
-    }
-
     public class PlayerStats
     {
         public HashSet<string> m_knownCommands = new HashSet<string>();
